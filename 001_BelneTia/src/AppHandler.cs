@@ -543,7 +543,7 @@ namespace BelneTia
 
         private CommandResult GetVersionCallback(IEnumerable<string> args)
         {
-            return new CommandResult(!(VersionInfo == null || !VersionInfo.Valid) ? CommandResult.CommandResultStatus.SUCCESS : CommandResult.CommandResultStatus.FAILED, VersionInfo?.TerminalOuput);
+            return new CommandResult(!(VersionInfo == null || !VersionInfo.Valid) ? CommandResult.CommandResultStatus.OK : CommandResult.CommandResultStatus.REQUEST_FAILED, VersionInfo?.TerminalOuput);
         }
 
         private CommandResult ListModulesCallback(IEnumerable<string> args)

@@ -42,7 +42,7 @@ namespace BelneTia
 
                         // Codes above 2 are clamped to RED; negative codes give a number that is
                         // not a named status.
-                        var status = (WarningLightStatus)(int)(Math.Min(2, valueSet[1]));
+                        var status = (WarningLightStatus)(int)(Math.Min(2, (int)valueSet[1]));
 
                         valueMap["warninglight"] = status.ToString();
 

@@ -40,7 +40,7 @@ namespace BelneTia
 
                         // Uses the WarningLightStatus of AppHandler, since this class declares
                         // none of its own.
-                        var status = (WarningLightStatus)(int)(Math.Min(2, valueSet[1]));
+                        var status = (WarningLightStatus)(int)(Math.Min(2, (int)valueSet[1]));
 
                         valueMap["warninglight"] = status.ToString();
 
