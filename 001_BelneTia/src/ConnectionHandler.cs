@@ -136,16 +136,16 @@ namespace BelneTia
                         new CommandDefinition("get active device", getActiveDeviceCallback)
                         {
                             Hint="show currently active device",
-                            RequiredArguments=new List<CommandParameter>
-                            {
-                               new CommandParameter( CommandParameter.ParameterType.TEXT, "device") { Description="the name of the device that should become the active device"}
-                            },
+                            ReturnValue=new CommandParameter( CommandParameter.ParameterType.TEXT, "device") { Description="The name of the currently active device"},
                             MaxArguments=0
                         },
                           new CommandDefinition("set active device", setActiveDeviceCallback)
                           {
                             Hint="select currently active device",
-                            ReturnValue=new CommandParameter( CommandParameter.ParameterType.TEXT, "device") { Description="The name of the currently active device"},
+                            RequiredArguments=new List<CommandParameter>
+                            {
+                               new CommandParameter( CommandParameter.ParameterType.TEXT, "device") { Description="the name of the device that should become the active device"}
+                            },
                             MinArguments=1,
                             MaxArguments=1
                         },
