@@ -184,7 +184,7 @@ namespace BelneTia
 
                 if (!ConnectionAllowed)
                 {
-                    return commands;
+                    return commands.Select(command => command.SetInstanceIdentifier(Name));
                 }
 
                 IEnumerable<CommandDefinition> otherCommands = new List<CommandDefinition>
