@@ -85,10 +85,10 @@ namespace BelneTia
         internal bool AbortCommand
         {
             // Reading drains pending key presses; the loop stops at the first key that is not
-            // Escape, so that key is consumed but ignored.
+            // Escape, so that key is consumed but ignored. Redirected input has no keys to read.
             get
             {
-                while (Console.KeyAvailable && Console.ReadKey(true).Key == ConsoleKey.Escape)
+                while (!Console.IsInputRedirected && Console.KeyAvailable && Console.ReadKey(true).Key == ConsoleKey.Escape)
                 {
                     _aborted = true;
                 }
@@ -324,17 +324,13 @@ namespace BelneTia
             return status;
         }
 
-        /// <summary>
-        /// Names look swapped: "remote sync off" calls SetRemoteSync(true) and "on" calls
-        /// SetRemoteSync(false).
-        /// </summary>
         private CommandResult RemoteSyncOffCallback(IEnumerable<string> args)
         {
-            return new CommandResult(SetRemoteSync(true));
+            return new CommandResult(SetRemoteSync(false));
         }
         private CommandResult RemoteSyncOnCallback(IEnumerable<string> args)
         {
-            return new CommandResult(SetRemoteSync(false));
+            return new CommandResult(SetRemoteSync(true));
         }
 
         private CommandResult RebootCallback(IEnumerable<string> args)
