@@ -102,7 +102,7 @@ namespace BelneTia.Commands
         /// A string or string-list payload replaces the status text, so on failure the user sees
         /// "Error: " followed by that payload.
         /// </summary>
-        private string OutputTextContents => (ResultText != null) ? ResultText : StatusText;
+        private string OutputTextContents => ResultText ?? StatusText;
 
 
         public IEnumerable<string> OutputLines
