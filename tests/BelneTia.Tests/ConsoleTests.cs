@@ -179,5 +179,19 @@ namespace BelneTia.Tests
             Assert.Equal(new[] { "Error: request failed.", "dev1 failed", "dev2", "failed" }, result.OutputLines);
             Assert.Equal(new[] { "a", "b" }, new CommandResult(new List<string> { "a", "b" }).OutputLines);
         }
+
+        [Fact]
+        public void OutputReadsAStreamedResultOnce()
+        {
+            int reads = 0;
+            IEnumerable<string> Stream()
+            {
+                reads++;
+                yield return "line " + reads;
+            }
+
+            Assert.Equal("line 1", new CommandResult(Stream()).Output);
+            Assert.Equal(1, reads);
+        }
     }
 }
