@@ -45,7 +45,7 @@ namespace BelneTia
                     }
 
                     short[] valueSet = SelectedModule.Connection.SimpleRequest(MSG_RMT_GET_NOISE_CURVES_RATINGS, new short[] {(short)ratingType}).ToArray();
-                    if (valueSet.Length >= 4 && (valueSet[0] == (short)ratingType))
+                    if (valueSet.Length >= 5 && (valueSet[0] == (short)ratingType))
                     {
                         Dictionary<string, object> valueMap = new Dictionary<string, object>();
                         RangeWarning range = (RangeWarning)valueSet[3];
@@ -59,8 +59,6 @@ namespace BelneTia
                             valueMap["tag"] = valueSet[2] >= 0 && valueSet[2] < ordinalIndices.Length ? ordinalIndices[valueSet[2]] : (object)0;
                             if (ratingsWithAnnoyance.Contains(ratingType))
                             {
-                                // These read a fifth value although only four are checked; a four
-                                // value reply throws here.
                                 valueMap["annoyance"] = ((AnnoyanceWarning)valueSet[4]).ToString();
                             } else if (ratingType == RatingType.RCII)
                             {
@@ -90,8 +88,7 @@ namespace BelneTia
                 if (currentValues.Length >= 2)
                 {
                     results["SIL"] = new DBLevel(currentValues[0] * 0.1f).ToString();
-                    // Both keys read the first detail value.
-                    results["LMF"] = new DBLevel(currentValues[0] * 0.1f).ToString();
+                    results["LMF"] = new DBLevel(currentValues[1] * 0.1f).ToString();
                 }
                 return results;
             }

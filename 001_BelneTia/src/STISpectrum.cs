@@ -26,9 +26,8 @@ namespace BelneTia
 
                     short[] levelSpectrum = SelectedModule.Connection.SimpleRequest(MSG_RMT_GET_STI_SPECTRUM, requestArgs).ToArray();
 
-                    // Eight values past the echo are read, but only seven are checked; a seven
-                    // value reply throws on "overall".
-                    if (levelSpectrum.Length >= 7 && (requestArgs[0] == levelSpectrum[0]))
+                    // The echo is followed by seven bands and the overall value.
+                    if (levelSpectrum.Length >= 9 && (requestArgs[0] == levelSpectrum[0]))
                     {
                         Dictionary<String, object> typeSpectrum = new Dictionary<string, object>();
 

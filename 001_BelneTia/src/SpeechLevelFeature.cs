@@ -17,13 +17,11 @@ namespace BelneTia
             {
                 Dictionary<String, String> valueMap = new Dictionary<string, string>();
                 short[] valueSet = SelectedModule.Connection.SimpleRequest(MSG_RMT_GET_SPEECH_LEVEL_DATA).ToArray();
-                if (valueSet.Length >= 3)
+                if (valueSet.Length >= 4)
                 {
                     valueMap["speech"] = new DBLevel(valueSet[0] * 0.1f).ToString();
                     valueMap["LAEQ"] = new DBLevel(valueSet[1] * 0.1f).ToString();
                     valueMap["background"] = new DBLevel(valueSet[2] * 0.1f).ToString();
-                    // Reads a fourth value although only three are checked; a three value reply
-                    // throws.
                     valueMap["percentage"] = String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} %", valueSet[3]);
                 }
 
