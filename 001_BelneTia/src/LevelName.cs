@@ -84,7 +84,7 @@ namespace BelneTia
             private static bool MatchesFilters(IEnumerable<String> filters, IEnumerable<String> names, LevelName match)
             {
                 IEnumerable<string> filtered = names.Intersect(filters);
-                return !filtered.Any() || filtered.Contains(match.Name);
+                return !filtered.Any() || filtered.Contains(match.Name) || filtered.Contains(match.FreqWeightName);
             }
 
             /// <summary>
@@ -111,7 +111,7 @@ namespace BelneTia
             public static IEnumerable<LevelName> GetFilteredWeights(IEnumerable<String> filters, int freqWeightCount, bool running)
             {
                 IEnumerable<LevelName> allFilterBases = GetAllFilterBases(freqWeightCount);
-                List<String> freqWeightNames = allFilterBases.Where(weight => weight.FreqWeightIndex >= 0 && weight.TimeWeightIndex < 0 && weight.PercentileIndex < 0).Select(weight => weight.Name).ToList();
+                List<String> freqWeightNames = allFilterBases.Where(weight => weight.FreqWeightIndex >= 0 && weight.TimeWeightIndex < 0 && weight.PercentileIndex < 0).SelectMany(weight => new[] { weight.Name, weight.FreqWeightName }).ToList();
                 List<String> timeWeightNames = allFilterBases.Where(weight => weight.FreqWeightIndex < 0 && weight.TimeWeightIndex >= 0 && weight.PercentileIndex < 0).Select(weight => weight.Name).ToList();
                 List<String> allWeightNames = allFilterBases.Where(weight => weight.FreqWeightIndex >= 0 && weight.TimeWeightIndex >= 0 && weight.PercentileIndex < 0).Select(weight => weight.Name).ToList();
 
