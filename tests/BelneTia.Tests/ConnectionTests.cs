@@ -12,48 +12,6 @@ namespace BelneTia.Tests
 {
     public class ConnectionTests
     {
-        /// <summary>
-        /// A port that answers every packet it is sent with the command that ReplyCommand gives,
-        /// carrying the packet's payload.
-        /// </summary>
-        private class AnsweringPort : IDataPort
-        {
-            public Func<int, int> ReplyCommand { get; set; }
-            public bool IsOpen { get; private set; }
-            public string Name => "answering";
-            public event EventHandler OnPortOpened { add { } remove { } }
-            public event EventHandler OnPortClosed { add { } remove { } }
-            public event DataReceivedEvent OnDataReceived;
-
-            public bool Open()
-            {
-                return IsOpen = true;
-            }
-
-            public bool Close()
-            {
-                IsOpen = false;
-                return true;
-            }
-
-            public bool WriteByte(byte data)
-            {
-                return true;
-            }
-
-            public bool WriteData(byte[] data)
-            {
-                EASerialMessage request = new EASerialMessage();
-                foreach (byte input in data)
-                {
-                    request.AddDataByteEscaped(input);
-                }
-                EASerialMessage reply = new EASerialMessage(ReplyCommand(request.Command), request.Payload.ToArray());
-                OnDataReceived(this, new BelneTia.RemoteControl.DataReceivedEventArgs(reply.PacketDataEscaped.Select(input => (int)input).ToList()));
-                return true;
-            }
-        }
-
         [Fact]
         public void ConnectNetworkReachesTheDeviceAndFailsWithoutOne()
         {
@@ -191,11 +149,12 @@ namespace BelneTia.Tests
         [Fact]
         public void SimpleRequestTakesOnlyTheReplyCommand()
         {
-            AnsweringPort port = new AnsweringPort { ReplyCommand = command => (command & 0xFF3F) | 0x80 };
+            int replyCommand = 0x3091;
+            ScriptedPort port = new ScriptedPort { Answer = request => new EASerialMessage(replyCommand, request.Payload) };
             SolreLin protocol = new SolreLin(port, true) { TransmissionRetryCount = 1, TransmissionTimeOut = 100 };
 
             Assert.Equal(new short[] { 7, -1 }, protocol.SimpleRequest(0x3051, new short[] { 7, -1 }));
-            port.ReplyCommand = command => command | 0x80;
+            replyCommand = 0x30D1;
             Assert.Empty(protocol.SimpleRequest(0x3051, new short[] { 7, -1 }));
         }
 
