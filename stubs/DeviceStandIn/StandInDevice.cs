@@ -17,6 +17,7 @@ namespace DeviceStandIn
         private static readonly string[] LoggingModules = { "LOG1", "DSL1", "RAL1", "ENS1", "EM1" };
 
         private readonly TcpListener listener;
+        private readonly int oem;
         private readonly string remoteKey;
         private readonly Dictionary<string, short[]> settings = new Dictionary<string, short[]>();
         private NetworkStream stream;
@@ -36,7 +37,7 @@ namespace DeviceStandIn
 
         public StandInDevice(int port, int oem = 100, string remoteKey = null)
         {
-            Oem = oem;
+            this.oem = oem;
             this.remoteKey = remoteKey;
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
@@ -45,8 +46,6 @@ namespace DeviceStandIn
         }
 
         public int Port { get => ((IPEndPoint)listener.LocalEndpoint).Port; }
-
-        public int Oem { get; private set; }
 
         private string Module { get => moduleName + moduleArg; }
 
@@ -153,7 +152,7 @@ namespace DeviceStandIn
             switch (packet.Command)
             {
                 case 0x1010:
-                    values = new short[] { 3, 2, 1, (short)Oem };
+                    values = new short[] { 3, 2, 1, (short)oem };
                     break;
                 case 0x1021:
                     EASerialMessage module = new EASerialMessage(replyCommand);

@@ -118,7 +118,7 @@ namespace BelneTia.Commands
         private CommandResult HelpCommandCallback(IEnumerable<string> args)
         {
             string name = string.Join(' ', args);
-            CommandDefinition command = Commands.FirstOrDefault(command => command.FunctionName.Equals(name));
+            CommandDefinition command = Commands.FirstOrDefault(definition => definition.FunctionName.Equals(name));
             if (command == null)
             {
                 return new CommandResult(CommandResult.CommandResultStatus.INVALID_ARGUMENTS);
