@@ -289,8 +289,7 @@ namespace DeviceStandIn
 
         private short[] Bands(int first, int second)
         {
-            int count = 10 * Math.Max((short)1, SettingFields(0x3011)[0]);
-            return Enumerable.Range(0, count).Select(band => Level(first, second, band)).ToArray();
+            return Levels(first, second, 10 * Math.Max((short)1, SettingFields(0x3011)[0]));
         }
 
         private short[] Levels(int first, int second, int count)
