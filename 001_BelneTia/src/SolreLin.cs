@@ -829,11 +829,11 @@ namespace BelneTia
 
 
                 bool success = false;
+                int attempts = 0;
 
-                // Resends until the write succeeds and any required ack arrives; the only way out
-                // is the port being closed, so a device that never acks keeps this looping while
-                // the port stays open.
-                while (!success)
+                // Resends until the write succeeds and any required ack arrives, at most
+                // TransmissionRetryCount times, or until the port is closed.
+                while (!success && attempts++ < TransmissionRetryCount)
                 {
                     if (!IsPortOpen)
                         return false;

@@ -156,6 +156,14 @@ namespace BelneTia.Tests
             Assert.Equal(new short[] { 7, -1 }, protocol.SimpleRequest(0x3051, new short[] { 7, -1 }));
             replyCommand = 0x30D1;
             Assert.Empty(protocol.SimpleRequest(0x3051, new short[] { 7, -1 }));
+
+            replyCommand = 0x3091;
+            protocol.WaitForAcks = true;
+            short[] values = null;
+            Thread request = new Thread(() => values = protocol.SimpleRequest(0x3051).ToArray()) { IsBackground = true };
+            request.Start();
+            Assert.True(request.Join(10000));
+            Assert.Empty(values);
         }
 
         private static int FreePort()
