@@ -193,7 +193,7 @@ namespace BelneTia
             {            
                 // Out-of-range or partially received parameters read as 0; the Int16 cast makes
                 // 0xFFFF come back as -1.
-                return index < NumParams && index * 2 < payload.Count ? (Int16)ConvInt16(payload[index * 2], payload[index * 2 + 1]) : 0;
+                return index < NumParams && index * 2 + 1 < payload.Count ? (Int16)ConvInt16(payload[index * 2], payload[index * 2 + 1]) : 0;
             }
             /// <summary>
             /// Short value (/10) representing Decibel signal strength<br />
@@ -266,12 +266,16 @@ namespace BelneTia
                 }
                 // Terminator character sequence
                 this.AddInt16(0);
-                // Add another 0 only if the current string length is even
+                // Add two more zeros if the string length is even, one if it is odd
                 if (data2.Length % 2 == 0)
                 {
                     // The padding keeps the total byte count even so the string fills whole
-                    // parameters: "ab" plus four zeros gives 6 bytes, "abc" plus two gives 5.
+                    // parameters: "ab" plus four zeros gives 6 bytes, "abc" plus three gives 6.
                     this.AddInt16(0);
+                }
+                else
+                {
+                    this.AddDataByte(0);
                 }
             }
 

@@ -147,6 +147,17 @@ namespace BelneTia.Tests
         }
 
         [Fact]
+        public void SerialMessageStringsKeepTheFollowingParametersWhole()
+        {
+            EASerialMessage message = new EASerialMessage(0x1061);
+            message.AddString("NC1");
+            message.AddInt16(7);
+
+            Assert.Equal("NC1", message.GetString(0));
+            Assert.Equal(7, message.ReadParam16(3));
+        }
+
+        [Fact]
         public void SimpleRequestTakesOnlyTheReplyCommand()
         {
             int replyCommand = 0x3091;
