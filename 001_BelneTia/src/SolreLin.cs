@@ -791,8 +791,13 @@ namespace BelneTia
 
             public IEnumerable<EASerialMessage> GetRXHandler()
             {
-                // A timeout of -1 waits with no limit, so this sequence ends only when cancelled.
-                return new PacketRXRequest(this).GetRXPackets(-1);
+                // A timeout of -1 waits with no limit, so this sequence ends only when cancelled;
+                // the request unsubscribes once the sequence ends or its enumerator is disposed.
+                using (PacketRXRequest request = new PacketRXRequest(this))
+                {
+                    foreach (EASerialMessage packet in request.GetRXPackets(-1))
+                        yield return packet;
+                }
             }
 
             public bool PendSendPacket(EASerialMessage packet)
