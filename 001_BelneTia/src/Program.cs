@@ -68,11 +68,13 @@ namespace BelneTia
                 if (newCommand == null)
                 {
                     // Argument commands are used up before reading the console. ReadLine returns
-                    // null at end of input, which skips the command and the loop reads again.
+                    // null at end of input, which ends the program as exit does.
                     if(argumentCommands.Count > 0)
                         newCommand = argumentCommands.Dequeue();
                     else
                         newCommand = Console.ReadLine();
+                    if (newCommand == null)
+                        break;
                 }
 
                 if (newCommand != null && newCommand.Length > 0)

@@ -37,22 +37,31 @@ namespace BelneTia.Tests
             };
         }
 
-        [Fact]
-        public void ProgramRunsStartupScriptThenArgumentsThenConsoleInput()
+        /// <summary>
+        /// Starts the program in the directory with the arguments, its console redirected.
+        /// </summary>
+        private static Process StartProgram(string directory, params string[] arguments)
         {
-            string directory = Directory.CreateTempSubdirectory().FullName;
-            File.WriteAllText(Path.Combine(directory, "startup.txt"), "help command exit\n");
             ProcessStartInfo start = new ProcessStartInfo("dotnet")
             {
                 WorkingDirectory = directory,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true
             };
-            foreach (string argument in new[] { Path.Combine(AppContext.BaseDirectory, "BelneTia.dll"), "ignored", "--help", "command", "remove", "--list", "devices" })
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "BelneTia.dll"));
+            foreach (string argument in arguments)
             {
                 start.ArgumentList.Add(argument);
             }
-            using Process process = Process.Start(start);
+            return Process.Start(start);
+        }
+
+        [Fact]
+        public void ProgramRunsStartupScriptThenArgumentsThenConsoleInput()
+        {
+            string directory = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(directory, "startup.txt"), "help command exit\n");
+            using Process process = StartProgram(directory, "ignored", "--help", "command", "remove", "--list", "devices");
             process.StandardInput.WriteLine("help command list devices");
             process.StandardInput.WriteLine("exit");
             string[] lines = process.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
@@ -68,6 +77,18 @@ namespace BelneTia.Tests
                 "  returns devices (LIST)",
                 "ok"
             }, lines);
+        }
+
+        [Fact]
+        public void ProgramEndsAtTheEndOfItsInput()
+        {
+            using Process process = StartProgram(Directory.CreateTempSubdirectory().FullName, "--list", "devices");
+            process.StandardInput.Close();
+
+            Assert.Equal("Error: No devices connected yet", process.StandardOutput.ReadLine());
+            bool exited = process.WaitForExit(30000);
+            process.Kill();
+            Assert.True(exited);
         }
 
         [Fact]
