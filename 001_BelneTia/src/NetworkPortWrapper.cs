@@ -70,13 +70,16 @@ namespace BelneTia
 
             private void ReceiveThread()
             {
-                while (IsOpen)
+                // The thread reads only the stream it was started for; once a reopen replaces
+                // it, the thread ends without closing the new connection.
+                NetworkStream stream = ClientStream;
+                while (IsOpen && stream == ClientStream)
                 {
                     try
                     {
-                        // ReadByte blocks; -1 at end of stream is not passed on, and any exception
-                        // closes the port, which ends the loop.
-                        int data = ClientStream.ReadByte();
+                        // ReadByte blocks; -1 at end of stream and any exception close the port,
+                        // which ends the loop.
+                        int data = stream.ReadByte();
                         // Locking Client keeps the events in order; if Close has already cleared
                         // Client, the lock throws and the port is closed.
                         lock (Client)
@@ -89,11 +92,16 @@ namespace BelneTia
                                     OnDataReceived(this, new DataReceivedEventArgs(arrayValues.ToList()));
                                 }
                             }
+                            else if (stream == ClientStream)
+                            {
+                                Close();
+                            }
                         }
                     }
                     catch (Exception)
                     {
-                        Close();
+                        if (stream == ClientStream)
+                            Close();
                     }
 
                 }

@@ -60,6 +60,14 @@ namespace BelneTia.Tests
 
             Assert.Equal(new[] { "dev1 (127.0.0.1:" + device.Port + ") 3.2.1 SM30" }, session.Lines("list devices"));
             Assert.Equal(new[] { "dev1 (127.0.0.1:" + device.Port + ") connected" }, session.Lines("check connection"));
+
+            string name = "dev1 (127.0.0.1:" + device.Port + ")";
+            device.Dispose();
+            for (int wait = 0; wait < 50 && session.Lines("check connection").Single().EndsWith(" connected"); wait++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Equal(new[] { name + " disconnected" }, session.Lines("check connection"));
         }
 
         [Fact]
