@@ -494,32 +494,36 @@ namespace BelneTia
 
             /// <summary>
             /// Streams one JSON element per update flag notification until the measurement stops.
-            /// The wait steps run only while the caller enumerates.
+            /// The wait steps run only while the caller enumerates, and the handler is disposed
+            /// when the stream ends.
             /// </summary>
             private IEnumerable<String> GetLoggingResult(MeasurementStateHandler measurementStateHandler, IEnumerable<string> args)
             {
-                yield return "{\"results:\":[";
-                bool first = true;
-                while (measurementStateHandler.WaitStep())
+                using (measurementStateHandler)
                 {
-                    if (measurementStateHandler.RealtimeMeasurementAvailable)
+                    yield return "{\"results:\":[";
+                    bool first = true;
+                    while (measurementStateHandler.WaitStep())
                     {
-                        string? results = GetResults(args);
-                        if (results != null)
+                        if (measurementStateHandler.RealtimeMeasurementAvailable)
                         {
-                            string JSONResult = (first ? "" : ",") + results;
-                            measurementStateHandler.RealtimeMeasurementAvailable = false;
-                            yield return JSONResult;
+                            string? results = GetResults(args);
+                            if (results != null)
+                            {
+                                string JSONResult = (first ? "" : ",") + results;
+                                measurementStateHandler.RealtimeMeasurementAvailable = false;
+                                yield return JSONResult;
+                            }
+                            first = false;
                         }
-                        first = false;
                     }
+                    yield return "]}";
                 }
-                yield return "]}";
             }
             /// <summary>
             /// Starts a measurement; logging modules return a lazy stream, the others block until
             /// done and return JSON. Returns null if the start or the wait fails. The event
-            /// subscription is never released here.
+            /// subscription is released once the measurement is done, or by the stream.
             /// </summary>
             private object GetMeasurementResults(IEnumerable<String> args)
             {
@@ -531,9 +535,11 @@ namespace BelneTia
                     }
                     if (measurementStateHandler.Wait())
                     {
+                        measurementStateHandler.Dispose();
                         return GetResults(args);
                     }
                 }
+                measurementStateHandler.Dispose();
                 return null;
             }
 
@@ -545,7 +551,10 @@ namespace BelneTia
 
             private CommandResult WaitCallback(IEnumerable<string> args)
             {
-                return new CommandResult(AdvancedMeasurementHandler.Wait());
+                using (MeasurementStateHandler measurementStateHandler = AdvancedMeasurementHandler)
+                {
+                    return new CommandResult(measurementStateHandler.Wait());
+                }
             }
             private CommandResult SaveCallback(IEnumerable<string> args)
             {

@@ -40,6 +40,11 @@ namespace BelneTia.Tests
         /// </summary>
         private static string RunOnScriptedDevice(string module, Dictionary<int, short[]> replies, string command)
         {
+            return RunOnScriptedDevice(module, replies, command, out _);
+        }
+
+        private static string RunOnScriptedDevice(string module, Dictionary<int, short[]> replies, string command, out SolreLin protocol)
+        {
             ScriptedPort port = new ScriptedPort();
             port.Answer = request =>
             {
@@ -52,7 +57,8 @@ namespace BelneTia.Tests
                 reply.Payload = request.Command == 0x1010 ? new short[] { 3, 2, 1, 100 } : replies.GetValueOrDefault(request.Command, reply.Payload.ToArray());
                 return reply;
             };
-            AppHandler device = new AppHandler(new SolreLin(port, true), new CommandSettings(), new AppSettings(), "dev1", null);
+            protocol = new SolreLin(port, true);
+            AppHandler device = new AppHandler(protocol, new CommandSettings(), new AppSettings(), "dev1", null);
             return device.Commands.Single(definition => definition.Path == command).CommandCallback(new string[0]).Output;
         }
 
@@ -263,6 +269,17 @@ namespace BelneTia.Tests
             Assert.Equal(new[] { "25Hz", "400Hz", "20kHz" }, new[] { 0, 12, 29 }.Select(index => AppHandler.GetISOFrequencyName(index, 30)));
             Assert.Equal(new[] { "20Hz", "25Hz" }, new[] { 0, 1 }.Select(index => AppHandler.GetISOFrequencyName(index, 31)));
             Assert.Equal(new[] { "23Hz", "730Hz" }, new[] { 0, 60 }.Select(index => AppHandler.GetISOFrequencyName(index, 120)));
+        }
+
+        [Fact]
+        public void MeasureAndWaitLeaveNoListenerOnTheConnection()
+        {
+            System.Reflection.FieldInfo listeners = typeof(SolreLin).GetField("OnPacketReceived", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            foreach ((string module, string command) in new[] { ("SPL1", "measure"), ("SPL1", "wait"), ("LOG1", "measure") })
+            {
+                RunOnScriptedDevice(module, new Dictionary<int, short[]> { [0x1062] = new short[] { 1 }, [0x101F] = new short[] { 0x10, 0 } }, command, out SolreLin protocol);
+                Assert.Null(listeners.GetValue(protocol));
+            }
         }
 
         [Fact]
