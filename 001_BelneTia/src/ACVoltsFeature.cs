@@ -23,7 +23,7 @@ namespace BelneTia
                 {
                     results["level_dBU"] = String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0#} dBU", valueSet[0] * 0.1);
                     results["level_dBV"] = String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0#} dbV", valueSet[1] * 0.1);
-                    results["VRMS"] = String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} V", (valueSet[2] * 0.1) * (float)Math.Pow(10, -valueSet[3]));
+                    results["VRMS"] = String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} V", valueSet[2] / Math.Pow(10, valueSet[3] + 1));
                 }
                 return (results);
             }

@@ -14,7 +14,7 @@ namespace BelneTia
             /// </summary>
             const int MSG_RMT_GET_QUALITY_STATUS = 0x3020;
 
-            readonly String[] StatusTexts = new string[] { "LAEQ & LCPK both in range", "LAEQ exceeded level I", "LAEQ exceeded level I", "Peak level above 135 dB" };
+            readonly String[] StatusTexts = new string[] { "LAEQ & LCPK both in range", "LAEQ exceeded level I", "LAEQ exceeded level II", "Peak level above 135 dB" };
 
             public object GetResults(IEnumerable<String> args, bool running)
             {

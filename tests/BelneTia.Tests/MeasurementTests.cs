@@ -283,6 +283,13 @@ namespace BelneTia.Tests
         }
 
         [Fact]
+        public void DeviceValuesAreScaledAndNamedAsDocumented()
+        {
+            Assert.Equal("0.123 V", (string)JObject.Parse(RunOnScriptedDevice("MM1", new Dictionary<int, short[]> { [0x3020] = new short[] { 550, 565, 123, 2 } }, "get ACVoltage"))["VRMS"]);
+            Assert.Equal("{\"LZ\":{\"warninglight\":\"RED\",\"status\":\"LAEQ exceeded level II\"}}", RunOnScriptedDevice("DSL1", new Dictionary<int, short[]> { [0x3020] = new short[] { 2, 2 } }, "get status"));
+        }
+
+        [Fact]
         public void ShortRepliesGiveNoValuesInsteadOfFailing()
         {
             Assert.Equal("{}", RunOnScriptedDevice("SLM1", new Dictionary<int, short[]> { [0x3021] = new short[] { 600, 610, 620 } }, "get speechlevel"));
