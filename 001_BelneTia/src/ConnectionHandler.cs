@@ -246,9 +246,8 @@ namespace BelneTia
                 return new CommandResult(CommandResult.CommandResultStatus.INVALID_ARGUMENTS);
 
 
-            // Matching is by substring of the argument, so "dev1 dev2" removes both, and "dev12"
-            // also matches "dev1" and "dev2".
-            List<AppHandler> devs = connections.Where(connection => devName.Contains(connection.Name)).ToList();
+            // Matching is by the whole name, as for set active device, so "dev10" leaves "dev1".
+            List<AppHandler> devs = connections.Where(connection => devName.Equals(connection.Name)).ToList();
             bool removed = devs.Count > 0;
             foreach (var d in devs)
             {

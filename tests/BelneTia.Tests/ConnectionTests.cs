@@ -87,6 +87,8 @@ namespace BelneTia.Tests
             Assert.Equal("  <device> (TEXT): the name of the device that should become the active device", session.Lines("help command set active device")[1]);
             Assert.Equal("  returns device (TEXT): The name of the currently active device", session.Lines("help command get active device")[1]);
 
+            Assert.Equal(new[] { "Error: request failed." }, session.Lines("remove dev12"));
+            Assert.Equal(2, session.Lines("list devices").Count);
             Assert.Equal(new[] { "ok" }, session.Lines("remove dev1"));
             Assert.Equal(new[] { "dev2 (127.0.0.1:" + second.Port + ")" }, session.Lines("get active device"));
             Assert.Equal(new[] { "Error: request failed." }, session.Lines("remove dev1"));
