@@ -406,11 +406,14 @@ namespace BelneTia
                 Dictionary<String, String> collectedResults = new();
                 try
                 {
-                    // A JSON "null" gives a null dictionary, and the ContainsKey calls below would
-                    // then throw.
+                    // A JSON "null" gives a null dictionary, which counts as unparsable input.
                     collectedResults = JsonConvert.DeserializeObject<Dictionary<String, String>>(newValues);
                 }
                 catch
+                {
+                    return null;
+                }
+                if (collectedResults == null)
                 {
                     return null;
                 }
