@@ -73,9 +73,10 @@ namespace BelneTia.Commands
         /// </summary>
         public string GetListEntry(CommandSettings commandSettings)
         {
+            string functionName = new CommandDefinition(Path, commandSettings).FunctionName;
             if (Hint != null)
-                return $"{FunctionName,-32} - {Hint}";
-            return Path;
+                return $"{functionName,-32} - {Hint}";
+            return functionName;
         }
 
         public CommandHandlerDelegate CommandCallback { get; private set; }
