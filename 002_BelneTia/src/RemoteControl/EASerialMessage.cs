@@ -47,13 +47,14 @@ namespace BelneTia.RemoteControl
         public bool PacketComplete { get; private set; }
 
         /// <summary>
-        /// Negative values wrap through ushort, so -1 is written as 0xFF, 0xFF, each byte escaped.
+        /// Negative values wrap through ushort, so -1 is written as 0xFF, 0xFF; the bytes are kept
+        /// raw and escaped only by PacketDataEscaped.
         /// </summary>
         public void AddInt16(int data)
         {
             ushort udata = (ushort)data;
-            AddDataByteEscaped((byte)(udata & 0xFF));
-            AddDataByteEscaped((byte)(udata >> 8));
+            AddDataByte((byte)(udata & 0xFF));
+            AddDataByte((byte)(udata >> 8));
         }
 
         public int ReadParam16(int index)
@@ -129,9 +130,8 @@ namespace BelneTia.RemoteControl
         public string GetString(int offset)
         {
             string message = string.Empty;
-            // Stops at the stored length or when the running bound against the first data byte is
-            // reached, whichever comes first.
-            for (int i = 0; i < packetData[offset + 1] && packetData[offset + 2] + i < packetData[0]; i++)
+            // Reads the stored length, low byte first, and stops early at the end of the data.
+            for (int i = 0; i < packetData[offset] + (packetData[offset + 1] << 8) && offset + 2 + i < packetData.Count; i++)
             {
                 message += (char)packetData[offset + 2 + i];
             }
@@ -146,10 +146,10 @@ namespace BelneTia.RemoteControl
         }
 
         /// <summary>
-        /// A new packet starts as FLAG plus two zero bytes; the data and Params code read these two
-        /// bytes as the little-endian size.
+        /// A new packet starts with two zero bytes; the data and Params code read these two bytes
+        /// as the little-endian size. The FLAG is sent by PacketDataEscaped.
         /// </summary>
-        private readonly List<byte> packetData = new List<byte>() {(byte)SpecialBytes.FLAG, 0, 0};
+        private readonly List<byte> packetData = new List<byte>() {0, 0};
 
         public IEnumerable<byte> PacketData => packetData;
 
@@ -183,13 +183,14 @@ namespace BelneTia.RemoteControl
         }
 
         /// <summary>
-        /// Escapes every byte of PacketData, including the leading FLAG, using fixed values rather
-        /// than SpecialBytes.
+        /// Sends the FLAG, then escapes every byte of PacketData, using fixed values rather than
+        /// SpecialBytes.
         /// </summary>
         public IEnumerable<byte> PacketDataEscaped
         {
             get
             {
+                yield return 0x7e;
                 foreach (byte b in PacketData)
                 {
                     if (b == 0x7d)
