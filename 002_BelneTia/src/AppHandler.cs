@@ -177,14 +177,14 @@ namespace BelneTia
                         // no empty arguments. An empty or blank argument string yields no
                         // arguments at all, and then no results.
                         var args = s.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                        // The projection runs once per argument, but each pass matches only
-                        // args[0] and hands every argument after the first to the matched feature.
-                        // So n arguments give n identical lines.
+                        // The projection runs once per argument: each pass matches its own
+                        // argument and hands every argument after the first to the matched
+                        // feature, so n arguments give one line each.
                         var matchedFeatures = args.Select(a =>
                         {
                             object value = null;
                             var keyMatch =
-                            args[0].MatchFeatureStr(
+                            a.MatchFeatureStr(
                                 TaggableCommands
                                 .Where(f => f is IMeasurement)
                                 .Select(f => (IMeasurement)f)

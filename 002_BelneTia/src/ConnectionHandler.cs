@@ -10,7 +10,7 @@ namespace BelneTia
         /// Public field behind Running; writing either one changes the same state.
         /// </summary>
         public bool _running;
-        public IEnumerable<CommandDefinition> Commands => CurrentCommandSettings.Commands;
+        public IEnumerable<CommandDefinition> Commands { get; }
 
         public bool Running
         {

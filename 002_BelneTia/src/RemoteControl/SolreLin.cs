@@ -81,9 +81,9 @@ namespace BelneTia.RemoteControl
         public bool WaitForAcks { get; set; }
 
         /// <summary>
-        /// port is always null here, so reading Name throws NullReferenceException.
+        /// Empty while there is no port.
         /// </summary>
-        public string Name => port.Name;
+        public string Name => port != null ? port.Name : "";
         
         /// <summary>
         /// This function HAS to get invoked.  It is what handles the incoming commands as they are asynchronously recieved.
