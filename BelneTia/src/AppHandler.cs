@@ -102,13 +102,13 @@ namespace BelneTia
 
         private SolreLin _connection = null;
 
-        public BelneTia.RemoteControl.SolreLin Connection
+        public SolreLin Connection
         {
             // Never returns null: with no connection a new unopened protocol object is returned on
             // each read, so settings made on it are lost.
             get
             {
-                return _connection != null? _connection : new BelneTia.RemoteControl.SolreLin();
+                return _connection != null? _connection : new SolreLin();
             }
             // The old connection is closed before it is replaced, so only one port is ever open
             // per handler.
@@ -161,10 +161,10 @@ namespace BelneTia
         /// </summary>
         public bool AppStarted { get => RequestedApp != null && StartedApp != null && StartedApp.FriendlyName.Equals(RequestedApp.FriendlyName); }
 
-        public IEnumerable<BelneTia.Commands.ICommands> AppFeatures { 
+        public IEnumerable<ICommands> AppFeatures { 
             get
             { 
-                return !AppStarted ? new BelneTia.Commands.ICommands[] { } : StartedApp.AppCommands; 
+                return !AppStarted ? new ICommands[] { } : StartedApp.AppCommands; 
             } 
         }
 
@@ -512,7 +512,7 @@ namespace BelneTia
             }
             // A throwaway definition is built only to get the command's display name under the
             // current settings.
-            return new CommandResult("No module started yet. To get a list of available modules use: " + new BelneTia.Commands.CommandDefinition("list modules", CurrentCommandSettings).FunctionName);
+            return new CommandResult("No module started yet. To get a list of available modules use: " + new CommandDefinition("list modules", CurrentCommandSettings).FunctionName);
         }
 
         private CommandResult DebugConnectionOnCallback(IEnumerable<string> args)
@@ -542,7 +542,7 @@ namespace BelneTia
 
         private CommandResult GetVersionCallback(IEnumerable<string> args)
         {
-            return new CommandResult(!(VersionInfo == null || !VersionInfo.Valid) ? CommandResult.CommandResultStatus.OK : CommandResult.CommandResultStatus.REQUEST_FAILED, VersionInfo?.TerminalOuput);
+            return new CommandResult(HasVersion ? CommandResult.CommandResultStatus.OK : CommandResult.CommandResultStatus.REQUEST_FAILED, VersionInfo?.TerminalOuput);
         }
 
         private CommandResult ListModulesCallback(IEnumerable<string> args)
@@ -591,7 +591,6 @@ namespace BelneTia
         {
             get
             {
-                string[] appNames = Apps.Select(app => app.FriendlyName).ToArray();
                 AbortCommand = false;
                 while (!AbortCommand)
                 {
@@ -664,7 +663,7 @@ namespace BelneTia
             {
                 if (!HasApp(moduleName))
                 {
-                    return new CommandResult(CommandResult.CommandResultStatus.NO_DATA, "Module '" + moduleName + "' not found. To get a list of available modules type: '" + new BelneTia.Commands.CommandDefinition("list modules", CurrentCommandSettings).FunctionName + "'");
+                    return new CommandResult(CommandResult.CommandResultStatus.NO_DATA, "Module '" + moduleName + "' not found. To get a list of available modules type: '" + new CommandDefinition("list modules", CurrentCommandSettings).FunctionName + "'");
                 }
                 StartApp(moduleName);
 
@@ -817,8 +816,6 @@ namespace BelneTia
             return AppStarted;
         }
 
-        public enum SerialMessage_Placeholder_Unused { }
-
         /// <summary>
         /// Several names share a value (0x3001, 0x3003, 0x3011, 0x300A, 0x3082). The 0x30xx codes
         /// are interpreted per running module, so these overlaps are expected.
@@ -958,7 +955,7 @@ namespace BelneTia
         /// The allowed list limits which band types set accepts for the module in question.
         /// </summary>
         private ValueSettingHandler<BandType> GetBandTypeHandler(List<BandType> allowedBandTypes) { return new ValueSettingHandler<BandType>(this, "bandtype", (int)SerialMessage.MSG_RMT_GET_BAND_TYPE, "number of spectral bands per octave", allowedBandTypes); }
-        private ValueSettingHandler<DisplayedLEQWeighting> DisplayedLEQHandler { get => new ValueSettingHandler<DisplayedLEQWeighting>(this, "displayedLEQ", MSG_RMT_PLAY_STATE, "displayed LEQ frequency weightings"); }
+        private ValueSettingHandler<DisplayedLEQWeighting> DisplayedLEQHandler { get => new ValueSettingHandler<DisplayedLEQWeighting>(this, "displayedLEQ", (int)SerialMessage.MSG_RMT_GET_RTA_LOGGING_DISP_FREQ_WGT, "displayed LEQ frequency weightings"); }
         /// <summary>
         /// The display slot (main or aux) picks which of the two packet values is read or written.
         /// </summary>
@@ -1137,17 +1134,17 @@ namespace BelneTia
         /// The STI display settings share one four-value packet; the index picks the field. QS mode
         /// and full matrix both use field 1, as they belong to different modules.
         /// </summary>
-        private ValueSettingHandler<OnOffValue> DisplaySTILabel { get => new ValueSettingHandler<OnOffValue>(this, "sti label", MSG_RMT_PLAY_STATE, "displayed sti qualification label") { PacketArgumentIndex = 0, PacketArgumentCount = 4 }; }
-        private ValueSettingHandler<QSDisplayMode> DisplaySTIModeQS { get => new ValueSettingHandler<QSDisplayMode>(this, "displayed sti", MSG_RMT_PLAY_STATE, "displayed sti mode") { PacketArgumentIndex = 1, PacketArgumentCount = 4 }; }
-        private ValueSettingHandler<FullSTIDisplayMode> DisplayFullSTIMatrix { get => new ValueSettingHandler<FullSTIDisplayMode>(this, "displayed matrix", MSG_RMT_PLAY_STATE, "displayed matrix values") { PacketArgumentIndex = 1, PacketArgumentCount = 4 }; }
-        private ValueSettingHandler<STICondition> DisplaySTICondition { get => new ValueSettingHandler<STICondition>(this, "sti condition", MSG_RMT_PLAY_STATE, "displayed sti value condition") { PacketArgumentIndex = 2, PacketArgumentCount = 4 }; }
+        private ValueSettingHandler<OnOffValue> DisplaySTILabel { get => new ValueSettingHandler<OnOffValue>(this, "sti label", (int)SerialMessage.MSG_RMT_GET_STI_DISPLAY_SETTINGS, "displayed sti qualification label") { PacketArgumentIndex = 0, PacketArgumentCount = 4 }; }
+        private ValueSettingHandler<QSDisplayMode> DisplaySTIModeQS { get => new ValueSettingHandler<QSDisplayMode>(this, "displayed sti", (int)SerialMessage.MSG_RMT_GET_STI_DISPLAY_SETTINGS, "displayed sti mode") { PacketArgumentIndex = 1, PacketArgumentCount = 4 }; }
+        private ValueSettingHandler<FullSTIDisplayMode> DisplayFullSTIMatrix { get => new ValueSettingHandler<FullSTIDisplayMode>(this, "displayed matrix", (int)SerialMessage.MSG_RMT_GET_STI_DISPLAY_SETTINGS, "displayed matrix values") { PacketArgumentIndex = 1, PacketArgumentCount = 4 }; }
+        private ValueSettingHandler<STICondition> DisplaySTICondition { get => new ValueSettingHandler<STICondition>(this, "sti condition", (int)SerialMessage.MSG_RMT_GET_STI_DISPLAY_SETTINGS, "displayed sti value condition") { PacketArgumentIndex = 2, PacketArgumentCount = 4 }; }
 
         private ValueSettingHandler<FFTWindowType> FFTWindowTypeHandler { get => new ValueSettingHandler<FFTWindowType>(this, "window type", (int)SerialMessage.MSG_RMT_FFT_WINDOW_TYPE, "FFT window type"); }
 
         /// <summary>
-        /// Shares the band type code; the device reads it as FFT size in the FFT modules.
+        /// Shares its code with the band type; the device reads it as FFT size in the FFT modules.
         /// </summary>
-        private ValueSettingHandler<FFTWindowSizeValue> FFTWindowSizeHandler { get => new ValueSettingHandler<FFTWindowSizeValue>(this, "window size", (int)SerialMessage.MSG_RMT_GET_BAND_TYPE, "FFT window size", FFTWindowSizeValue.ValidValues); }
+        private ValueSettingHandler<FFTWindowSizeValue> FFTWindowSizeHandler { get => new ValueSettingHandler<FFTWindowSizeValue>(this, "window size", (int)SerialMessage.MSG_RMT_GET_FFT_SIZE, "FFT window size", FFTWindowSizeValue.ValidValues); }
 
         private ValueSettingHandler<Int16> LEQRunningAverageTime { get => new ValueSettingHandler<Int16>(this, "running average time", (int)SerialMessage.MSG_RMT_GET_RUNNING_AVERAGE_TIME, "running average time in minutes"); }
 
@@ -1164,11 +1161,11 @@ namespace BelneTia
         private ValueSettingHandler<ScopeCalibrationReference> ScopeCalibrationReferenceHandler { get => new ValueSettingHandler<ScopeCalibrationReference>(this, "calibration reference", (int)SerialMessage.MSG_RMT_SCOPE_CALIBRATION_REFERENCE, "calibration reference"); }
         private ValueSettingHandler<ScopeTriggerMode> ScopeTriggerModeHandler { get => new ValueSettingHandler<ScopeTriggerMode>(this, "trigger mode", (int)SerialMessage.MSG_RMT_GET_SCOPE_SETTINGS, "trigger mode, direction and edge size") { PacketArgumentIndex = 2, PacketArgumentCount = 3 }; }
 
-        private ValueSettingHandler<PitchDetectionMethod> PitchMethod { get => new ValueSettingHandler<PitchDetectionMethod>(this, "pitch method", (int)SerialMessage.MSG_RMT_GET_SCOPE_SETTINGS, "selected pitch detecion method"); }
+        private ValueSettingHandler<PitchDetectionMethod> PitchMethod { get => new ValueSettingHandler<PitchDetectionMethod>(this, "pitch method", (int)SerialMessage.MSG_RMT_GET_SELECTED_PITCH_METHOD, "selected pitch detecion method"); }
 
-        private ValueSettingHandler<THDDisplayMode> DisplayedTHD { get => new ValueSettingHandler<THDDisplayMode>(this, "displayed THD", (int)SerialMessage.MSG_RMT_GET_SCOPE_SETTINGS, "displayed THD definition"); }
+        private ValueSettingHandler<THDDisplayMode> DisplayedTHD { get => new ValueSettingHandler<THDDisplayMode>(this, "displayed THD", (int)SerialMessage.MSG_RMT_GET_THD_DISPLAYMODE, "displayed THD definition"); }
         private ValueSettingHandler<THDFrequencyMode> THDFreqMode { get => new ValueSettingHandler<THDFrequencyMode>(this, "frequency mode", (int)SerialMessage.MSG_RMT_GET_THD_FREQ_SELECTION_MODE, "frequency selection mode"); }
-        private ValueSettingHandler<Int16> THDFrequency { get => new ValueSettingHandler<short>(this, "custom frequency", MSG_RMT_PLAY_STATE, "custom fixed frequency"); }
+        private ValueSettingHandler<Int16> THDFrequency { get => new ValueSettingHandler<short>(this, "custom frequency", (int)SerialMessage.MSG_RMT_GET_CUSTOM_FREQUENCY, "custom fixed frequency"); }
 
         private ValueSettingHandler<OnOffValue> SystemSettingsPhantomPower { get => new ValueSettingHandler<OnOffValue>(this, "phantom", (int)SerialMessage.MSG_RMT_PHANTOM_POWER_ENABLED, "48V phantom power"); }
         private ValueSettingHandler<OnOffValue> SystemSettingsRecording { get => new ValueSettingHandler<OnOffValue>(this, "recording", (int)SerialMessage.MSG_RMT_RECORDING_ENABLED, "audio recording"); }
