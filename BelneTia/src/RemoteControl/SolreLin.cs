@@ -179,9 +179,7 @@ namespace BelneTia
 
             private int ConvInt16(byte lower, byte upper)
             {
-                int ucLower = lower < 0 ? (lower + 256) : lower;
-                int ucUpper = upper < 0 ? (upper + 256) : upper;
-                return ucLower + (ucUpper << 8);
+                return lower + (upper << 8);
             }
 
             /// <summary>
@@ -205,7 +203,7 @@ namespace BelneTia
             {
                 // Values are tenths of a decibel, so a raw -735 reads as -73.5; an index past
                 // NumParams gives -100.
-                return index < NumParams ? (float)(ReadParam16(index)) / 10f : -100f;
+                return index < NumParams ? ReadParam16(index) / 10f : -100f;
             }
 
             public int Size
@@ -258,16 +256,15 @@ namespace BelneTia
             public void AddString(string data)
             {
                 // Turn string into char data and push into payload using 1 byte per character (excluding 2 byte packets)
-                char[] data2 = data.ToCharArray();
                 // Characters are cast to a byte, so anything above 0xFF keeps only its low byte.
-                foreach (char car in data2)
+                foreach (char character in data)
                 {
-                    this.AddDataByte((byte)car);
+                    this.AddDataByte((byte)character);
                 }
                 // Terminator character sequence
                 this.AddInt16(0);
                 // Add two more zeros if the string length is even, one if it is odd
-                if (data2.Length % 2 == 0)
+                if (data.Length % 2 == 0)
                 {
                     // The padding keeps the total byte count even so the string fills whole
                     // parameters: "ab" plus four zeros gives 6 bytes, "abc" plus three gives 6.
@@ -308,7 +305,7 @@ namespace BelneTia
             {
                 // ReadFloat(1, 1000) on a stored 2500 returns 2.5; a scale of 0 gives an infinity
                 // or NaN because the division is done in floating point.
-                return (float)ReadParam16(index) / (float)scale;
+                return ReadParam16(index) / (float)scale;
             }
 
             //Not considering payload as required to get byte data any more
@@ -343,15 +340,15 @@ namespace BelneTia
             {
                 get
                 {
-                    IEnumerator<byte> loopback = payload.GetEnumerator();
-                    while (loopback.MoveNext())
+                    IEnumerator<byte> bytes = payload.GetEnumerator();
+                    while (bytes.MoveNext())
                     {
                         // Pairs are little-endian; an odd trailing byte is dropped.
-                        UInt16 Param01 = loopback.Current;
-                        if (loopback.MoveNext())
+                        UInt16 param = bytes.Current;
+                        if (bytes.MoveNext())
                         {
-                            Param01 |= (UInt16)(loopback.Current << 8);
-                            yield return Param01;
+                            param |= (UInt16)(bytes.Current << 8);
+                            yield return param;
                         }
                     }
                 }
@@ -365,19 +362,18 @@ namespace BelneTia
                 get
                 {
                     int j = 0;
-                    foreach (byte i in PacketData)
+                    foreach (byte value in PacketData)
                     {
-                        int i2 = i & 0xff;
                         // The seven header bytes pass through unescaped; in the payload, each of
                         // 0xF0 to 0xF2 becomes 0xF2 followed by its offset, so 0xF1 is sent as
                         // 0xF2 0x01.
-                        if (i2 >= 0xF0 && i2 <= 0xF2 && j > 6)
+                        if (value >= 0xF0 && value <= 0xF2 && j > 6)
                         {
                             yield return 0xF2;
-                            yield return (byte)(i2 - 0xF0);
+                            yield return (byte)(value - 0xF0);
                         } else
                         {
-                            yield return (byte)i2;
+                            yield return value;
                         }
                         j++;
                     }
@@ -750,16 +746,16 @@ namespace BelneTia
                     {
                         // The request subscribes before sending so a quick reply cannot arrive
                         // before anyone is listening.
-                        using (PacketRXRequest loopback = new PacketRXRequest(this))
+                        using (PacketRXRequest request = new PacketRXRequest(this))
                         {
                             if (SendCurrentPacket(TXPacket))
                             {
                                 // Packets for other commands are consumed and dropped; waiting
                                 // stops at the first packet that matches or at the first gap
                                 // longer than the timeout.
-                                respond = loopback.GetRXPackets(TransmissionTimeOut).Where(packet => packet.Command == targetCommand).FirstOrDefault();
+                                respond = request.GetRXPackets(TransmissionTimeOut).Where(packet => packet.Command == targetCommand).FirstOrDefault();
                                 sucess = respond != null;
-                                if (loopback.Cancelled)
+                                if (request.Cancelled)
                                 {
                                     cancelled = true;
                                     break;
