@@ -47,9 +47,9 @@ namespace BelneTia
         {
             CommandSettings commandSettings = new CommandSettings();
 
-            ConnectionHandler ch = new ConnectionHandler(commandSettings);
+            ConnectionHandler connectionHandler = new ConnectionHandler(commandSettings);
 
-            CommandHandler cp = new CommandHandler(ch, commandSettings);
+            CommandHandler commandHandler = new CommandHandler(connectionHandler, commandSettings);
 
             var argumentCommands = GetCommandsFromArgumentList(args);
 
@@ -63,7 +63,7 @@ namespace BelneTia
                 newCommand = "run script " + startupFileNameDefault;
             }
 
-            while (ch.Running)
+            while (connectionHandler.Running)
             {
                 if (newCommand == null)
                 {
@@ -79,9 +79,9 @@ namespace BelneTia
 
                 if (newCommand != null && newCommand.Length > 0)
                 {
-                    CommandResult cr = cp.HandleCommand(newCommand);
+                    CommandResult commandResult = commandHandler.HandleCommand(newCommand);
 
-                    foreach( var str in cr.OutputLines)
+                    foreach( var str in commandResult.OutputLines)
                     {
                         if (str.Length > 0)
                             Console.WriteLine(str);
@@ -91,7 +91,7 @@ namespace BelneTia
                 }
                 newCommand = null;
             }
-            ch.Terminate();
+            connectionHandler.Terminate();
         }
     }
 }

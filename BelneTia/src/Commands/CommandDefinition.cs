@@ -41,10 +41,10 @@ namespace BelneTia.Commands
         /// Builds a definition without a callback, used to render another command's name under
         /// given settings.
         /// </summary>
-        public CommandDefinition(string path, CommandSettings CommandSettings)
+        public CommandDefinition(string path, CommandSettings commandSettings)
         {
             this.Path = path;
-            this.CurrentCommandSettings = CommandSettings;
+            this.CurrentCommandSettings = commandSettings;
         }
 
         /// <summary>
