@@ -24,7 +24,7 @@ namespace BelneTia
 
                 // One request per frequency weighting: only the EQ time weighting is kept, one
                 // entry per weighting.
-                IEnumerable<LevelName> levels = LevelName.GetFilteredWeights(args, 3, running).Where(level => level.TimeWeightIndex == 0).ToArray().Select(level => level).GroupBy(key => key.FreqWeightIndex).Select(level => level.FirstOrDefault()).Where(level => level != null);
+                IEnumerable<LevelName> levels = LevelName.GetFilteredWeights(args, 3, running).Where(level => level.TimeWeightIndex == 0).GroupBy(key => key.FreqWeightIndex).Select(level => level.FirstOrDefault()).Where(level => level != null);
                 foreach (LevelName level in levels)
                 {
                     short frequencyWeight = (short)level.FreqWeightIndex;
@@ -42,7 +42,7 @@ namespace BelneTia
 
                         // Codes above 2 are clamped to RED; negative codes give a number that is
                         // not a named status.
-                        var status = (WarningLightStatus)(int)(Math.Min(2, (int)valueSet[1]));
+                        var status = (WarningLightStatus)Math.Min(2, (int)valueSet[1]);
 
                         valueMap["warninglight"] = status.ToString();
 

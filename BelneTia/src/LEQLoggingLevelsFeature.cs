@@ -18,7 +18,7 @@ namespace BelneTia
 
                 Dictionary<string, object> results = new();
 
-                IEnumerable<LevelName> levels = LevelName.GetFilteredWeights(args, 3, running).Where(level => level.TimeWeightIndex == 0).ToArray().Select(level => level).GroupBy(key => key.FreqWeightIndex).Select(level => level.FirstOrDefault()).Where(level => level != null);
+                IEnumerable<LevelName> levels = LevelName.GetFilteredWeights(args, 3, running).Where(level => level.TimeWeightIndex == 0).GroupBy(key => key.FreqWeightIndex).Select(level => level.FirstOrDefault()).Where(level => level != null);
                 foreach (LevelName level in levels)
                 {
                     short frequencyWeight = (short)level.FreqWeightIndex;

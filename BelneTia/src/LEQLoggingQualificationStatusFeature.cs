@@ -22,7 +22,7 @@ namespace BelneTia
 
                 Dictionary<string, object> results = new();
 
-                IEnumerable<LevelName> levels = LevelName.GetFilteredWeights(args, 3, running).Where(level => level.TimeWeightIndex == 0).ToArray().Select(level => level).GroupBy(key => key.FreqWeightIndex).Select(level => level.FirstOrDefault()).Where(level => level != null);
+                IEnumerable<LevelName> levels = LevelName.GetFilteredWeights(args, 3, running).Where(level => level.TimeWeightIndex == 0).GroupBy(key => key.FreqWeightIndex).Select(level => level.FirstOrDefault()).Where(level => level != null);
                 foreach (LevelName level in levels)
                 {
                     short frequencyWeight = (short)level.FreqWeightIndex;
@@ -40,7 +40,7 @@ namespace BelneTia
 
                         // Uses the WarningLightStatus of AppHandler, since this class declares
                         // none of its own.
-                        var status = (WarningLightStatus)(int)(Math.Min(2, (int)valueSet[1]));
+                        var status = (WarningLightStatus)Math.Min(2, (int)valueSet[1]);
 
                         valueMap["warninglight"] = status.ToString();
 

@@ -481,14 +481,13 @@ namespace BelneTia
                     running = state.Length > 0 && state[0] == 1;
                 }
 
-                IEnumerable<String> subArgs = args;
                 IEnumerable<string> filters = MeasurementHandlers.Select(measurement => measurement.MeasurementName.ToLower()).Intersect(args);
 
                 if (!filters.Any())
                 {
                     filters = MeasurementHandlers.Select(measurement => measurement.MeasurementName.ToLower());
                 }
-                Dictionary<String, object> results = MeasurementHandlers.Where(measurement => filters.Contains(measurement.MeasurementName.ToLower())).ToDictionary(measurement => measurement.MeasurementName, measurement => measurement.GetResults(subArgs, running));
+                Dictionary<String, object> results = MeasurementHandlers.Where(measurement => filters.Contains(measurement.MeasurementName.ToLower())).ToDictionary(measurement => measurement.MeasurementName, measurement => measurement.GetResults(args, running));
                 return JsonConvert.SerializeObject(results);
             }
 

@@ -50,8 +50,7 @@ namespace BelneTia
                 AppFeatures.ForEach(feature => feature.SelectedModule = this);
 
                 // Tags are split on single spaces, so "AM100 talkbox" gives two tags.
-                IEnumerable<String> tagList = tags != null ? tags.Split(" ") : Tags;
-                Tags = tagList;
+                Tags = tags != null ? tags.Split(" ") : Tags;
             }
             /// <summary>
             /// With no owner a new unopened protocol is returned, never null.

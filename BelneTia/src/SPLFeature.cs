@@ -31,15 +31,14 @@ namespace BelneTia
                         return null;
                     }
 
-                    short[] SPLValues = valueSet.ToArray();
-                    if (SPLValues.Length >= requestArgs.Length && (SPLValues[0] == frequencyWeight))
+                    if (valueSet.Length >= requestArgs.Length && (valueSet[0] == frequencyWeight))
                     {
-                        foreach (LevelName level in typeLevels.Where(level => level.TimeWeightIndex + 1 < SPLValues.Length))
+                        foreach (LevelName level in typeLevels.Where(level => level.TimeWeightIndex + 1 < valueSet.Length))
                         {
                             int timeWeight = level.TimeWeightIndex;
                             // Add throws on a duplicate name; GetFilteredWeights yields each pair
                             // once.
-                            valueMap.Add(level.Name, new DBLevel(SPLValues[timeWeight + 1] * 0.1f).ToString());
+                            valueMap.Add(level.Name, new DBLevel(valueSet[timeWeight + 1] * 0.1f).ToString());
                         }
                     }
                 }

@@ -261,8 +261,7 @@ namespace BelneTia.RemoteControl
 
         public bool WriteByte(byte data)
         {
-            byte[] data1 = new byte[] { data };
-            return WriteData(data1);
+            return WriteData(new byte[] { data });
         }
     }
 
