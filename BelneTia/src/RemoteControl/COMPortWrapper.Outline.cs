@@ -1,6 +1,6 @@
 using System;
 using System.Threading;
-using Linux.SerialPort;
+using System.IO.Ports;
 using System.Text;
 
 namespace BelneTia.RemoteControl
