@@ -29,7 +29,7 @@ namespace BelneTia
             {
                 Dictionary<string, object> results = new ();
 
-                string[] ordinalIndices = new string[] {"", "SIL", "N", "R", "H", "RV", "N", "LF", "LFVB", "LFVA", "MF", "HF", "31 Hz", "63 Hz", "125 Hz", "250 Hz", "500 Hz", "1 kHz", "2 kHz", "4 kHz", "8 kHz" };
+                string[] tagNames = new string[] {"", "SIL", "N", "R", "H", "RV", "N", "LF", "LFVB", "LFVA", "MF", "HF", "31 Hz", "63 Hz", "125 Hz", "250 Hz", "500 Hz", "1 kHz", "2 kHz", "4 kHz", "8 kHz" };
                 RatingType[] ratingsWithAnnoyance = new RatingType[] { RatingType.NC, RatingType.NCB, RatingType.PNC };
                 // Exact and case sensitive: "nc" does not select NC.
                 IEnumerable<string> subset = args.Intersect(Enum.GetNames<RatingType>());
@@ -56,7 +56,7 @@ namespace BelneTia
                         {
                             valueMap["rating"] = valueSet[1].ToString();
                             // An out of range tag gives the number 0 instead of text.
-                            valueMap["tag"] = valueSet[2] >= 0 && valueSet[2] < ordinalIndices.Length ? ordinalIndices[valueSet[2]] : (object)0;
+                            valueMap["tag"] = valueSet[2] >= 0 && valueSet[2] < tagNames.Length ? tagNames[valueSet[2]] : (object)0;
                             if (ratingsWithAnnoyance.Contains(ratingType))
                             {
                                 valueMap["annoyance"] = ((AnnoyanceWarning)valueSet[4]).ToString();

@@ -19,15 +19,15 @@ namespace BelneTia
                 short[] valueSet = SelectedModule.Connection.SimpleRequest(MSG_RMT_GET_THD_N_RESULT).ToArray();
                 if (valueSet.Length >= 5)
                 {
-                    Dictionary<String, String> valueMapRTH = new Dictionary<String, String>();
+                    Dictionary<String, String> valueMapRMS = new Dictionary<String, String>();
                     Dictionary<String, String> valueMapFundamental = new Dictionary<String, String>();
 
-                    valueMapRTH["level"] = new DBLevel(valueSet[0] * 0.1f).ToString() + " dB";
-                    valueMapRTH["percentage"] = String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0#} %", valueSet[1] * 0.1);
+                    valueMapRMS["level"] = new DBLevel(valueSet[0] * 0.1f).ToString() + " dB";
+                    valueMapRMS["percentage"] = String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0#} %", valueSet[1] * 0.1);
                     valueMapFundamental["level"] = new DBLevel(valueSet[2] * 0.1f).ToString() + " dB";
                     valueMapFundamental["percentage"] = String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0#} %", valueSet[3] * 0.1);
 
-                    valueMap["THD_R"] = valueMapRTH;
+                    valueMap["THD_R"] = valueMapRMS;
                     valueMap["THD_F"] = valueMapFundamental;
                     valueMap["outputLevel"] = new DBLevel(valueSet[4]).ToString() + " dBU";
                 }

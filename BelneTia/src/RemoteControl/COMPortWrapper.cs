@@ -122,7 +122,7 @@ namespace BelneTia.RemoteControl
 
         }
 
-        private void CloseAsync()
+        private void ReleasePort()
         {
             lock (openLock)
             {
@@ -155,7 +155,7 @@ namespace BelneTia.RemoteControl
             {
                 try
                 {
-                    CloseAsync();
+                    ReleasePort();
 
 
                     return true;
